@@ -268,18 +268,18 @@ public class Diagnostic : IDisposable {
             logs,
             crashes
         });
-        // Over 60000 UTF-8 bytes, logs are cut to their last 3000 characters and crashes to the
-        // last 1500, and the payload is built again.
+        // Over 60000 UTF-8 bytes, logs are cut to their last 3000 characters and crashes, newest
+        // first, to their first 1500, and the payload is built again under the same sequence.
         if (Encoding.UTF8.GetByteCount(payload) > 60000) {
             foreach (GameLog log in logs) {
                 if (log.text.Length > 3000)
                     log.text = log.text.Substring(log.text.Length - 3000);
             }
             if (crashes.Length > 1500)
-                crashes = crashes.Substring(crashes.Length - 1500);
+                crashes = crashes.Substring(0, 1500);
             payload = json.Serialize(new {
                 session,
-                sequence = sequence++,
+                sequence = sequence - 1,
                 eventName,
                 utc = DateTime.UtcNow.ToString("o"),
                 version = "diag_20260924",
@@ -412,9 +412,9 @@ public class DiagnosticWindow : Form {
         stop.Click += delegate { Close(); };
         Controls.Add(stop);
         Shown += delegate { Start(); };
-        // Closing the window clears running. The worker thread is a background thread and does not
-        // keep the process alive.
-        FormClosed += delegate { if (diagnostic != null) diagnostic.Dispose(); };
+        // Closing the window clears running and waits for the worker, so session_end is queued and
+        // sent before the process ends; Run bounds its own wait.
+        FormClosed += delegate { if (diagnostic != null) { diagnostic.Dispose(); worker.Join(); } };
     }
 
     void Start() {
@@ -439,7 +439,7 @@ public static class Program {
     [STAThread]
     public static int Main(string[] args) {
         // Monitor-only mode needs exactly two arguments. The second is the parent PID.
-        bool monitorOnly = args.Length == 2 && args[0] == "--monitor-only";
+        bool monitorOnly = args.Length > 0 && args[0] == "--monitor-only";
         try {
             if (args.Length > 0 && args[0] == "--self-test") {
                 string sample = Diagnostic.Redact("safe cmd=42\npassword=secret\nCookie=secret\nuid=6151", @"C:\test");
@@ -449,7 +449,7 @@ public static class Program {
             }
             int parentPid = 0;
             // Exit code 3 means the parent PID is missing or not positive.
-            if (monitorOnly && (!int.TryParse(args[1], out parentPid) || parentPid <= 0)) return 3;
+            if (monitorOnly && (args.Length != 2 || !int.TryParse(args[1], out parentPid) || parentPid <= 0)) return 3;
             bool created;
             // One instance per client directory, and in monitor-only mode one per parent PID.
             string mutexName = @"Local\BuyuDiag20260924_" + AppDomain.CurrentDomain.BaseDirectory.GetHashCode() + (monitorOnly ? "_" + parentPid : "");

@@ -30,6 +30,7 @@ public class Diagnostic : IDisposable {
     readonly Dictionary<int, Process> watched = new Dictionary<int, Process>();
     readonly HashSet<int> scopeWarnings = new HashSet<int>();
     readonly Queue<string> queue = new Queue<string>();
+    readonly HashSet<string> saved = new HashSet<string>();
     readonly JavaScriptSerializer json = new JavaScriptSerializer();
     readonly HashSet<IPAddress> gameAddresses = new HashSet<IPAddress>();
     readonly DateTime started = DateTime.UtcNow;
@@ -331,14 +332,16 @@ public class Diagnostic : IDisposable {
                     Thread.Sleep(1500);
                 }
             }
-            // An unsent report is saved to disk while the folder has fewer than 64 .json files. It
-            // is queued again only while running and there is room.
+            // An unsent report is saved to disk once, while the folder has fewer than 64 .json files.
+            // It is queued again only while running and there is room.
             if (!sent) {
                 try {
                     string bounded = Path.Combine(root, "diagnostic_reports");
                     Directory.CreateDirectory(bounded);
-                    if (Directory.GetFiles(bounded, "*.json").Length < 64)
+                    if (!saved.Contains(payload) && Directory.GetFiles(bounded, "*.json").Length < 64) {
                         File.WriteAllText(Path.Combine(bounded, session + "_" + Guid.NewGuid().ToString("N") + ".json"), payload, Encoding.UTF8);
+                        saved.Add(payload);
+                    }
                 } catch {}
                 lock (queue) { if (running && queue.Count < 64) queue.Enqueue(payload); }
             }

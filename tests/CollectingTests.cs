@@ -77,13 +77,14 @@ public class CollectingTests {
     }
 
     [Fact]
-    public void RefusedReportsAreNotCountedAsSentAndAreSavedInTheClientFolder() {
+    public void RefusedReportsAreNotCountedAsSentAndAreSavedInTheClientFolderOnce() {
         string folder = Client.Folder(new string('x', 64));
         var diagnostic = new Diagnostic(folder);
-        diagnostic.Run(1);
+        // Long enough that session_start is refused, saved and queued again, then refused once more.
+        diagnostic.Run(5);
         Assert.Equal("暂未上报，继续本地采集", diagnostic.Status);
         Assert.Empty(receiver.Received(diagnostic.Session));
-        Assert.Contains(Directory.GetFiles(Path.Combine(folder, "diagnostic_reports"), "*.json"),
+        Assert.Single(Directory.GetFiles(Path.Combine(folder, "diagnostic_reports"), "*.json"),
             file => File.ReadAllText(file).Contains("\"session\":\"" + diagnostic.Session + "\",\"sequence\":0,\"eventName\":\"session_start\""));
     }
 

@@ -429,11 +429,12 @@ public class DiagnosticWindow : Form {
             worker.Start();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1000 };
             timer.Tick += delegate { state.Text = "诊断编号：" + diagnostic.Session + "\n" + diagnostic.Status + "\n仅采集游戏运行日志，关闭此窗口即停止诊断。"; };
-            timer.Start();
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(root, "1378GameCenter.exe"));
             start.WorkingDirectory = root;
             start.UseShellExecute = true;
             Process.Start(start);
+            // Started only once the game has started, so a failure to start it stays on the label.
+            timer.Start();
         } catch (Exception ex) { state.Text = ex.Message; }
     }
 }

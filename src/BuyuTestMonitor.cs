@@ -105,17 +105,17 @@ public class Diagnostic : IDisposable {
                     // The next read resumes where this read stopped, even if the redacted text
                     // below turns out empty.
                     offsets[name] = stream.Position;
-                    string raw = Redact(Encoding.GetEncoding(936).GetString(buffer, 0, count), root);
+                    string redacted = Redact(Encoding.GetEncoding(936).GetString(buffer, 0, count), root);
                     if (name == "whsocket_debug.log") {
                         var filtered = new StringBuilder();
-                        foreach (string line in raw.Split('\n')) {
+                        foreach (string line in redacted.Split('\n')) {
                             // This log is redacted first, then only lines with these keywords are
                             // kept.
                             if (Regex.IsMatch(line, "close|shutdown|error|exception|disconnect|onevent|cmd|main=|sub=|state|size|连接|断开", RegexOptions.IgnoreCase)) filtered.AppendLine(line);
                         }
-                        raw = filtered.ToString();
+                        redacted = filtered.ToString();
                     }
-                    if (raw.Length > 0) logs.Add(new GameLog { name = name, text = raw.Length > 7800 ? raw.Substring(raw.Length - 7800) : raw });
+                    if (redacted.Length > 0) logs.Add(new GameLog { name = name, text = redacted.Length > 7800 ? redacted.Substring(redacted.Length - 7800) : redacted });
                 }
             } catch (Exception ex) {
                 Status = "日志读取暂不可用：" + ex.GetType().Name;
@@ -253,9 +253,9 @@ public class Diagnostic : IDisposable {
         } catch {
             return "Windows crash records unavailable";
         }
-        string raw = Redact(text.ToString(), root);
+        string redacted = Redact(text.ToString(), root);
         // Text is built newest first, so cutting from the front keeps the most recent crashes.
-        return raw.Length <= 5500 ? raw : raw.Substring(0, 5500);
+        return redacted.Length <= 5500 ? redacted : redacted.Substring(0, 5500);
     }
 
     void Enqueue(string eventName, string processes, GameLog[] logs, string crashes) {

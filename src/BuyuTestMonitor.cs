@@ -336,10 +336,10 @@ public class Diagnostic : IDisposable {
             // It is queued again only while running and there is room.
             if (!sent) {
                 try {
-                    string bounded = Path.Combine(root, "diagnostic_reports");
-                    Directory.CreateDirectory(bounded);
-                    if (!saved.Contains(payload) && Directory.GetFiles(bounded, "*.json").Length < 64) {
-                        File.WriteAllText(Path.Combine(bounded, session + "_" + Guid.NewGuid().ToString("N") + ".json"), payload, Encoding.UTF8);
+                    string folder = Path.Combine(root, "diagnostic_reports");
+                    Directory.CreateDirectory(folder);
+                    if (!saved.Contains(payload) && Directory.GetFiles(folder, "*.json").Length < 64) {
+                        File.WriteAllText(Path.Combine(folder, session + "_" + Guid.NewGuid().ToString("N") + ".json"), payload, Encoding.UTF8);
                         saved.Add(payload);
                     }
                 } catch {}

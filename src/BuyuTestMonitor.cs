@@ -372,13 +372,13 @@ public class Diagnostic : IDisposable {
             && DateTime.UtcNow < config.expiresUtc.ToUniversalTime()
             && (parentPid == 0 || ParentAlive(parentPid, parentStart))) {
             try {
-                bool childChanged, portsChanged;
-                string processNow = Processes(out childChanged);
+                bool processChanged, portsChanged;
+                string processNow = Processes(out processChanged);
                 string portsNow = Connections(out portsChanged);
                 // Sends on any change, and otherwise every 10th tick, about every 10 seconds.
                 // Crash records are read only on process changes.
-                if (childChanged || portsChanged || ticks % 10 == 0)
-                    Enqueue(childChanged ? "process_change" : "sample", processNow + portsNow, ReadLogs(), childChanged ? Crashes() : "");
+                if (processChanged || portsChanged || ticks % 10 == 0)
+                    Enqueue(processChanged ? "process_change" : "sample", processNow + portsNow, ReadLogs(), processChanged ? Crashes() : "");
             } catch (Exception ex) { Status = "采集异常：" + ex.GetType().Name; }
             ticks++;
             Thread.Sleep(1000);

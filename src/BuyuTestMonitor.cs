@@ -241,8 +241,7 @@ public class Diagnostic : IDisposable {
                 // older than 5 seconds before start.
                 for (int i = count - 1; i >= Math.Max(0, count - 200); i--) {
                     EventLogEntry entry = log.Entries[i];
-                    DateTime written = entry.TimeGenerated;
-                    if (written.ToUniversalTime() < started.AddSeconds(-5)) break;
+                    if (entry.TimeGenerated.ToUniversalTime() < started.AddSeconds(-5)) break;
                     if (entry.Source != "Application Error" && entry.Source != ".NET Runtime" && entry.Source != "Windows Error Reporting") continue;
                     string message = entry.Message;
                     if (!Regex.IsMatch(message, "\\b(yqs|lkpy|1378GameCenter)\\.exe\\b", RegexOptions.IgnoreCase)) continue;
